@@ -1,0 +1,171 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using System.IO;
+using System.Security.Cryptography;
+using System.Runtime.InteropServices;
+
+namespace WelviRo
+{
+    class Program
+    {
+        private static ICryptoTransform desencrypt;
+
+        private static string _KeyCoded = "KEY_HERE";
+        private static string Key
+        {
+            get
+            {
+                return _KeyCoded;
+            }
+        }
+
+        private static bool deleteSources = false;
+
+        static void Main(string[] args)
+        {
+            string Key_ = Key;
+            GCHandle pinnedKey = GCHandle.Alloc(Key_, GCHandleType.Pinned);
+            string destDir = null;
+
+            List<string> filesToProcess = new List<string>();
+            if (args.Count() < 1)
+            {
+                Console.WriteLine("Usages WelviRo.exe: (relative path is not supported)");
+                Console.WriteLine("    WelviRo.exe   \"<DestinationDirFullpath>\\<files>\"");
+                Console.WriteLine("    WelviRo.exe   -d\"<DestinationDirFullPath>\"  \"<SourceDirFullpath>\\<files>\"");
+                Console.WriteLine("        <files> may be a filename with extension or a part of it and wildcard characters. Ex: test.xml, test*.xml, *t.*");
+                return;
+            }
+
+            foreach (string arg in args)
+            {
+                if (arg.StartsWith("-"))
+                {
+                    switch (arg.Substring(0, 2))
+                    {
+                        case "-d":
+                            string tempDest = arg.Substring(2);
+                            try { DirectoryInfo test = new DirectoryInfo(tempDest); }
+                            catch (Exception) { Console.WriteLine("Invalid destination directory specified."); return; }
+                            destDir = tempDest;
+                            break;
+                    }
+                    switch (arg)
+                    {
+                        case "-remove-sources":
+                            deleteSources = true;
+                            break;
+                    }
+                }
+                else
+                {
+                    filesToProcess.Add(arg);
+                }
+            }
+
+            if (filesToProcess.Count < 1)
+            {
+                Console.WriteLine("No file(s) was(were) specified.");
+                return;
+            }
+
+            {
+                DESCryptoServiceProvider tdeskey = new DESCryptoServiceProvider();
+                tdeskey.Key = Encoding.ASCII.GetBytes(Key_);
+                tdeskey.IV = Encoding.ASCII.GetBytes(Key_);
+
+                desencrypt = tdeskey.CreateEncryptor();
+
+                foreach (string s in filesToProcess)
+                {
+                    Console.WriteLine("File: " + s);
+
+                    DirectoryInfo sourceDirInfo = null;
+                    string sourceDir = null;
+                    string destDirLocal = destDir;
+                    string sourceFileName = null;
+
+                    int cutOfPos = s.LastIndexOf("\\");
+                    if (cutOfPos < 0)
+                    {
+                        if (destDirLocal == null)
+                        {
+                            Console.WriteLine("File {0} has not a full path specified and no destination directory was provided. File will be skipped.", s);
+                            continue;
+                        }
+                        sourceDir = destDirLocal;
+                        sourceFileName = s;
+                    }
+                    else
+                    {
+                        sourceDir = s.Substring(0, cutOfPos);
+                        sourceFileName = s.Substring(cutOfPos + 1);
+                    }
+
+                    // test source dir existance
+                    sourceDirInfo = new DirectoryInfo(sourceDir);
+                    if (!sourceDirInfo.Exists)
+                    {
+                        Console.WriteLine("Invalid source directory specified: {0}. File will be skipped.", sourceDir);
+                        continue;
+                    }
+
+                    destDirLocal = destDirLocal ?? sourceDir;
+
+                    DirectoryInfo destDirInfo = new DirectoryInfo(destDirLocal);
+                    if (! destDirInfo.Exists)
+                    {
+                        try
+                        {
+                            Directory.CreateDirectory(destDirLocal);
+                        }
+                        catch (Exception)
+                        {
+                            Console.WriteLine("Invalid destination directory specified: {0}. File will be skipped.", destDirLocal);
+                            continue;
+                        }
+                    }
+
+                    foreach (FileInfo fInfo in sourceDirInfo.GetFiles(sourceFileName, SearchOption.TopDirectoryOnly))
+                    {
+                        WriteFile(fInfo, destDirLocal);
+
+                        if (deleteSources)
+                            try
+                            {
+                                File.Delete(fInfo.FullName);
+                            }
+                            catch (Exception)
+                            {
+                            }
+                    }
+                }
+                pinnedKey.Free();
+            }
+
+
+        }
+
+        private static void WriteFile(FileInfo FileName, string outDir)
+        {
+            string HGAName = outDir + "\\" + FileName.Name.Substring(0, FileName.Name.Length - FileName.Extension.Length) + ".dpkg";
+            byte[] filebytes = null;
+
+            Console.WriteLine("{0} ==> {1}", FileName.FullName, HGAName);
+
+            FileStream infile = new FileStream(FileName.FullName, FileMode.Open, FileAccess.Read);
+            FileStream ofile = new FileStream(HGAName, FileMode.Create, FileAccess.Write);
+            CryptoStream cs = new CryptoStream(ofile, desencrypt, CryptoStreamMode.Write);
+
+            filebytes = new byte[infile.Length];
+            infile.Read(filebytes, 0, filebytes.Length);
+            cs.Write(filebytes, 0, filebytes.Length);
+            cs.Close();
+            infile.Close();
+            ofile.Close();
+        }
+
+    }
+}
