@@ -76,8 +76,6 @@ namespace WelviRo
                 tdeskey.Key = Encoding.ASCII.GetBytes(Key_);
                 tdeskey.IV = Encoding.ASCII.GetBytes(Key_);
 
-                desencrypt = tdeskey.CreateEncryptor();
-
                 foreach (string s in filesToProcess)
                 {
                     Console.WriteLine("File: " + s);
@@ -130,6 +128,7 @@ namespace WelviRo
 
                     foreach (FileInfo fInfo in sourceDirInfo.GetFiles(sourceFileName, SearchOption.TopDirectoryOnly))
                     {
+                        desencrypt = tdeskey.CreateEncryptor();
                         WriteFile(fInfo, destDirLocal);
 
                         if (deleteSources)
