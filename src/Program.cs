@@ -22,6 +22,7 @@ namespace WelviRo
         }
 
         private static bool deleteSources = false;
+        private static HashSet<string> writtenFiles = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
         static void Main(string[] args)
         {
@@ -129,7 +130,15 @@ namespace WelviRo
                     foreach (FileInfo fInfo in sourceDirInfo.GetFiles(sourceFileName, SearchOption.TopDirectoryOnly))
                     {
                         desencrypt = tdeskey.CreateEncryptor();
-                        WriteFile(fInfo, destDirLocal);
+                        try
+                        {
+                            WriteFile(fInfo, destDirLocal);
+                        }
+                        catch (Exception e)
+                        {
+                            Console.WriteLine("File {0} could not be encrypted: {1} File will be skipped.", fInfo.FullName, e.Message);
+                            continue;
+                        }
 
                         if (deleteSources)
                             try
@@ -153,6 +162,8 @@ namespace WelviRo
             byte[] filebytes = null;
 
             Console.WriteLine("{0} ==> {1}", FileName.FullName, HGAName);
+            if (!writtenFiles.Add(HGAName))
+                throw new IOException(HGAName + " is the output of another file in this run.");
 
             FileStream infile = new FileStream(FileName.FullName, FileMode.Open, FileAccess.Read);
             FileStream ofile = new FileStream(HGAName, FileMode.Create, FileAccess.Write);

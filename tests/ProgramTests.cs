@@ -83,11 +83,22 @@ public class ProgramTests : IDisposable
     public void RemoveSourcesDeletesEachSourceAfterWriting()
     {
         string source = Source("gone.txt", "removed");
+        string unwritable = Source("kept.txt", "kept");
+        Directory.CreateDirectory(Path.Combine(dir, "kept.dpkg"));
 
-        Run("-remove-sources", dir + "\\gone.txt");
+        Run("-remove-sources", dir + "\\kept.txt", dir + "\\gone.txt");
 
+        Assert.True(File.Exists(unwritable));
         Assert.False(File.Exists(source));
         Assert.Equal("removed", Decrypt(Path.Combine(dir, "gone.dpkg")));
+
+        // a.txt and a.xml both map to a.dpkg: one is encrypted and removed, the other kept
+        Source("a.txt", "one");
+        Source("a.xml", "two");
+        Run("-remove-sources", dir + "\\a.*");
+        bool txtKept = File.Exists(Path.Combine(dir, "a.txt"));
+        Assert.NotEqual(txtKept, File.Exists(Path.Combine(dir, "a.xml")));
+        Assert.Equal(txtKept ? "two" : "one", Decrypt(Path.Combine(dir, "a.dpkg")));
     }
 
     [Fact]
