@@ -44,7 +44,7 @@ namespace WelviRo
             {
                 if (arg.StartsWith("-"))
                 {
-                    switch (arg.Substring(0, 2))
+                    switch (arg.PadRight(2).Substring(0, 2))
                     {
                         case "-d":
                             string tempDest = arg.Substring(2);
@@ -147,6 +147,7 @@ namespace WelviRo
                             }
                             catch (Exception)
                             {
+                                Console.WriteLine("Source file {0} could not be removed.", fInfo.FullName);
                             }
                     }
                 }
@@ -165,16 +166,17 @@ namespace WelviRo
             if (!writtenFiles.Add(HGAName))
                 throw new IOException(HGAName + " is the output of another file in this run.");
 
-            FileStream infile = new FileStream(FileName.FullName, FileMode.Open, FileAccess.Read);
-            FileStream ofile = new FileStream(HGAName, FileMode.Create, FileAccess.Write);
-            CryptoStream cs = new CryptoStream(ofile, desencrypt, CryptoStreamMode.Write);
-
-            filebytes = new byte[infile.Length];
-            infile.Read(filebytes, 0, filebytes.Length);
-            cs.Write(filebytes, 0, filebytes.Length);
-            cs.Close();
-            infile.Close();
-            ofile.Close();
+            using (FileStream infile = new FileStream(FileName.FullName, FileMode.Open, FileAccess.Read))
+            using (FileStream ofile = new FileStream(HGAName, FileMode.Create, FileAccess.Write))
+            using (CryptoStream cs = new CryptoStream(ofile, desencrypt, CryptoStreamMode.Write))
+            {
+                filebytes = new byte[infile.Length];
+                infile.Read(filebytes, 0, filebytes.Length);
+                cs.Write(filebytes, 0, filebytes.Length);
+                cs.Close();
+                infile.Close();
+                ofile.Close();
+            }
         }
 
     }
