@@ -173,9 +173,6 @@ namespace WelviRo
                 filebytes = new byte[infile.Length];
                 infile.Read(filebytes, 0, filebytes.Length);
                 cs.Write(filebytes, 0, filebytes.Length);
-                cs.Close();
-                infile.Close();
-                ofile.Close();
             }
         }
 
