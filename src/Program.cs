@@ -157,17 +157,17 @@ namespace WelviRo
 
         }
 
-        private static void WriteFile(FileInfo FileName, string outDir)
+        private static void WriteFile(FileInfo sourceFile, string outDir)
         {
-            string HGAName = outDir + "\\" + FileName.Name.Substring(0, FileName.Name.Length - FileName.Extension.Length) + ".dpkg";
+            string dpkgFileName = outDir + "\\" + sourceFile.Name.Substring(0, sourceFile.Name.Length - sourceFile.Extension.Length) + ".dpkg";
             byte[] filebytes = null;
 
-            Console.WriteLine("{0} ==> {1}", FileName.FullName, HGAName);
-            if (!writtenFiles.Add(HGAName))
-                throw new IOException(HGAName + " is the output of another file in this run.");
+            Console.WriteLine("{0} ==> {1}", sourceFile.FullName, dpkgFileName);
+            if (!writtenFiles.Add(dpkgFileName))
+                throw new IOException(dpkgFileName + " is the output of another file in this run.");
 
-            using (FileStream infile = new FileStream(FileName.FullName, FileMode.Open, FileAccess.Read))
-            using (FileStream ofile = new FileStream(HGAName, FileMode.Create, FileAccess.Write))
+            using (FileStream infile = new FileStream(sourceFile.FullName, FileMode.Open, FileAccess.Read))
+            using (FileStream ofile = new FileStream(dpkgFileName, FileMode.Create, FileAccess.Write))
             using (CryptoStream cs = new CryptoStream(ofile, desencrypt, CryptoStreamMode.Write))
             {
                 filebytes = new byte[infile.Length];
