@@ -73,9 +73,9 @@ namespace WelviRo
             }
 
             {
-                DESCryptoServiceProvider tdeskey = new DESCryptoServiceProvider();
-                tdeskey.Key = Encoding.ASCII.GetBytes(Key_);
-                tdeskey.IV = Encoding.ASCII.GetBytes(Key_);
+                DESCryptoServiceProvider des = new DESCryptoServiceProvider();
+                des.Key = Encoding.ASCII.GetBytes(Key_);
+                des.IV = Encoding.ASCII.GetBytes(Key_);
 
                 foreach (string s in filesToProcess)
                 {
@@ -129,7 +129,7 @@ namespace WelviRo
 
                     foreach (FileInfo fInfo in sourceDirInfo.GetFiles(sourceFileName, SearchOption.TopDirectoryOnly))
                     {
-                        desencrypt = tdeskey.CreateEncryptor();
+                        desencrypt = des.CreateEncryptor();
                         try
                         {
                             WriteFile(fInfo, destDirLocal);
